@@ -159,7 +159,11 @@ namespace Images
         {
             image.m_data = data;
 
-            string cachedPictureUrl = "CachedPictures\\" + ComputeCachedFileName(image);
+            string cachedPictureUrl = ComputeCachedFileName(image);
+            if (!cachedPictureUrl.Contains("CachedPictures"))
+            {
+                cachedPictureUrl = "CachedPictures\\" + cachedPictureUrl;
+            }
             bool fileExists = false;
 
             using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
