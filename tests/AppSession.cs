@@ -84,16 +84,21 @@ namespace Images.Tests
             Port = int.Parse(line.Substring(line.LastIndexOf(':') + 1));
         }
 
-        // Serves `count` pictures named `name_NN.ext` (each of its own size), and the given other files
-        public static BingServer Serving(int count, string name = "paintings", string extension = ".jpg", params string[] others)
+        // Serves `count` pictures named `paintings_NN.jpg` and the other files, each of its own size (`size` bytes and more)
+        public static BingServer Serving(int count, params string[] others)
+        {
+            return Serving(count, 300, others);
+        }
+
+        public static BingServer Serving(int count, int size, params string[] others)
         {
             var folder = NewFolder();
-            var files = Enumerable.Range(1, count).Select(i => name + "_" + i.ToString("00") + extension).Concat(others).ToList();
+            var files = Enumerable.Range(1, count).Select(i => "paintings_" + i.ToString("00") + ".jpg").Concat(others).ToList();
             for (int i = 0; i < files.Count; i++)
             {
                 var path = Path.Combine(folder, files[i]);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllBytes(path, Enumerable.Repeat((byte)i, 300 + i).ToArray());
+                File.WriteAllBytes(path, Enumerable.Repeat((byte)i, size + i).ToArray());
             }
             return new BingServer(folder);
         }

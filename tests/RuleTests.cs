@@ -178,7 +178,7 @@ namespace Images.Tests
         public void BingIsAskedOnePageAtATimeUntilTheEnd()
         {
             Load(new Data());
-            using (var bing = BingServer.Serving(25, others: new[] { "others_01.jpg", "adult/paintings_99.jpg" }))
+            using (var bing = BingServer.Serving(25, "others_01.jpg", "adult/paintings_99.jpg"))
             {
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + bing.Port);
                 var searcher = new BingImagesWrapper("paintings");

@@ -120,12 +120,12 @@ namespace Phone
                 case "type":
                     {
                         int space = arg.IndexOf(' ');
-                        Find<TextBox>(page, space < 0 ? arg : arg.Substring(0, space)).Text = space < 0 ? "" : arg.Substring(space + 1);
+                        TextBoxOf(page, space < 0 ? arg : arg.Substring(0, space)).Text = space < 0 ? "" : arg.Substring(space + 1);
                         break;
                     }
                 case "enter":
                     {
-                        var e = Find<UIElement>(page, arg.Trim());
+                        var e = TextBoxOf(page, arg.Trim());
                         e.RaiseKeyUp(new KeyEventArgs { Key = Key.Enter, PlatformKeyCode = 13, OriginalSource = e });
                         break;
                     }
@@ -219,6 +219,14 @@ namespace Phone
         {
             var e = Find(page, name, false) as T;
             if (e == null) throw new CommandException(name + " is not a " + typeof(T).Name);
+            return e;
+        }
+
+        // the TextBox NAME, or the first one inside the control NAME
+        static TextBox TextBoxOf(PhoneApplicationPage page, string name)
+        {
+            var e = Search(Find(page, name, false), x => x is TextBox) as TextBox;
+            if (e == null) throw new CommandException(name + " holds no TextBox");
             return e;
         }
 
