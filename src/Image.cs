@@ -289,6 +289,10 @@ namespace Images
                 }
 
                 HttpWebRequestWithTimeout req = new HttpWebRequestWithTimeout();
+                lock (m_dummyLockObject)
+                {
+                    m_inProgressRequest.Add(req);
+                }
                 req.StartRequest(image.m_url,
                     delegate(bool success, MemoryStream result)
                     {

@@ -163,9 +163,11 @@ namespace Images.Tests
             throw new Xunit.Sdk.XunitException("\"" + text + "\" not shown; the screen:\n" + screen);
         }
 
-        // Ends the input: the app closes
-        public string Close()
+        // Gives the last commands and ends the input: the app closes
+        public string Close(params string[] commands)
         {
+            foreach (var command in commands)
+                m_process.StandardInput.WriteLine(command);
             m_process.StandardInput.Close();
             if (!m_process.WaitForExit(30000))
                 throw new Xunit.Sdk.XunitException("the app did not close");

@@ -88,6 +88,12 @@ namespace Images.Tests
             app.ShowsSoon("index: \"1/3\"");
             Assert.Equal(2, m_bing.Requests.Count(r => r.Contains("/xml.aspx?")));
             Assert.Equal(3, ImageDownloads);
+
+            // the Bing server gone: the search ends without a hang
+            m_bing.Dispose();
+            app.Run("tap refreshImage");
+            var screen = app.ShowsSoon("There is no more images");
+            Assert.DoesNotContain("progressBar", screen);
             app.Close();
             Assert.Contains("<CacheSize>903</CacheSize>", File.ReadAllText(app.StoreFile("myDataFile.txt")));
         }
@@ -297,7 +303,7 @@ namespace Images.Tests
             app.Run("deactivate");
             app.Run("activate");
             Assert.Equal(page, Shown(app.Show(), "sourcePageUrl"));
-            Assert.Contains("app: closing", app.Close());
+            Assert.Contains("> back\napp: closing", app.Close("back"));
 
             m_app = new PhoneApp(m_bing, app.PhoneData);
             var screen = m_app.ShowsSoon("index: \"2/25\"");
