@@ -410,6 +410,7 @@ namespace Images
                 ad = new AdContent();
                 ad.automaticRotation = true;
                 ad.autoCloseTime = 15;
+                ad.AdActioned += new AdContent.AdActionDelegate(m_imageDisplay_AdActioned);
                 adContainer.Children.Add(ad);            
             }
             else

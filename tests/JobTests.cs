@@ -119,8 +119,13 @@ namespace Images.Tests
             var app = Start(BingServer.Serving(3));
             app.ShowsSoon("index: \"1/3\"");
             app.Run("button 3");
-            app.Run("type searchInput Monet");
+
+            // not under 2 letters
+            app.Run("type searchInput M");
+            app.Run("tap favoriteButton");
             Assert.Contains("star_empty.png", Star(app.Show(), "favoriteButton"));
+
+            app.Run("type searchInput Monet");
             app.Run("tap favoriteButton");
             Assert.Contains("star_full.png", Star(app.Show(), "favoriteButton"));
 
@@ -325,20 +330,29 @@ namespace Images.Tests
         }
 
         [Fact]
-        public void Ads_ClosedByThemselvesOrByTheirButton()
+        public void Ads_ClosedByThemselvesOrByTheirButtonAndATapStopsTheSlideShow()
         {
-            var app = Start(BingServer.Serving(3));
-            app.ShowsSoon("index: \"1/3\"");
+            var app = Start(BingServer.Serving(25));
+            app.ShowsSoon("index: \"1/25\"");
             Assert.Contains("AdControl adControl: ad", app.Show());
             app.Run("tap closeButton");
             Assert.DoesNotContain("adControl", app.Show());
 
             app.Run("button 1");
-            app.ShowsSoon("index: \"2/3\"");
+            app.ShowsSoon("index: \"2/25\"");
             app.Run("wait 14");
             Assert.Contains("AdControl adControl: ad", app.Show());
             app.Run("wait 2");
             Assert.DoesNotContain("adControl", app.Show());
+
+            app.Run("button 3");
+            app.Run("select SlideShowPeriodPicker 0");
+            app.Run("back");
+            app.Run("button 2");
+            app.Run("tap adControl");
+            var index = Shown(app.Show(), "index");
+            app.Run("wait 2.5");
+            Assert.Equal(index, Shown(app.Show(), "index"));
         }
 
         [Fact]

@@ -253,6 +253,7 @@ namespace Images
                 
                 ad.automaticRotation = true;
                 ad.autoCloseTime = 15;
+                ad.AdActioned += new AdContent.AdActionDelegate(m_imageDisplay_AdActioned);
                 adContainer.Children.Add(ad);
 
                 adContainer.Height = 80; 
