@@ -103,6 +103,13 @@ namespace Images.Tests
             return new BingServer(folder);
         }
 
+        public override void Dispose()
+        {
+            base.Dispose();
+            if (Directory.Exists(Folder))
+                Directory.Delete(Folder, true);
+        }
+
         // The request lines it got
         public string[] Requests
         {
@@ -173,6 +180,13 @@ namespace Images.Tests
                 throw new Xunit.Sdk.XunitException("the app did not close");
             m_process.WaitForExit();
             return string.Join("\n", Output);
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            if (Directory.Exists(PhoneData))
+                Directory.Delete(PhoneData, true);
         }
 
         public string StoreFile(string path)
