@@ -27,7 +27,6 @@ namespace System.Windows
     public class ResourceDictionary : Dictionary<object, object>
     {
         public new object this[object key] { get { object v; return TryGetValue(key, out v) ? v : null; } set { base[key] = value; } }
-        public bool Contains(object key) { return ContainsKey(key); }
     }
 
     public class Deployment
@@ -87,8 +86,6 @@ namespace System.Windows
     {
         internal object DefaultValue;
         internal PropertyChangedCallback Callback;
-        public PropertyMetadata(object defaultValue) { DefaultValue = defaultValue; }
-        public PropertyMetadata(PropertyChangedCallback propertyChangedCallback) { Callback = propertyChangedCallback; }
         public PropertyMetadata(object defaultValue, PropertyChangedCallback propertyChangedCallback) { DefaultValue = defaultValue; Callback = propertyChangedCallback; }
     }
 
