@@ -133,7 +133,7 @@ namespace Images
         {
             lock (m_dummyLockObject)
             {
-                if (image.m_data.CurrentKeyword != image.Keyword)
+                if (image.m_data.CurrentKeyword != image.Keyword || image.m_data.ImagesSet.Images.Any(i => i.Url == image.Url))
                 {
                     return;
                 }

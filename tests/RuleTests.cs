@@ -155,7 +155,7 @@ namespace Images.Tests
         }
 
         [Fact]
-        public void APictureCachedBeforeIsTakenFromTheCache()
+        public void APictureCachedBeforeIsTakenFromTheCacheIntoTheSetOnce()
         {
             var data = new Data() { CurrentKeyword = "Paintings" };
             data.CachedImagesList.Add("http://api.bing.net/images/a.jpg", "CachedPictures\\cached_1.jpg");
@@ -172,6 +172,10 @@ namespace Images.Tests
             Assert.Equal("CachedPictures\\cached_1.jpg", image.CachedPath);
             Assert.Same(image, data.ImagesSet.Images.Single());
             Assert.Equal(1, image.IndexInSet);
+
+            // a search launched twice enqueues it again for the same keyword: it stays once in the set
+            Image.EnqueueImage(Picture("a.jpg"), data);
+            Assert.Same(image, data.ImagesSet.Images.Single());
         }
 
         [Fact]
