@@ -146,11 +146,7 @@ namespace Phone
                         if (arg.Trim() != "left" && arg.Trim() != "right") throw new CommandException("flick left or flick right");
                         var root = page.Content as FrameworkElement;
                         var e = new FlickGestureEventArgs { OriginalSource = root, Direction = Orientation.Horizontal, HorizontalVelocity = arg.Trim() == "left" ? -1000 : 1000 };
-                        for (DependencyObject d = root; d != null && !e.Handled; d = d is FrameworkElement ? ((FrameworkElement)d).Parent : null)
-                        {
-                            var listener = GestureService.Find(d);
-                            if (listener != null) listener.RaiseFlick(d, e);
-                        }
+                        Gesture(root, e, (listener, d) => listener.RaiseFlick(d, e));
                         break;
                     }
                 case "rotate":
@@ -230,14 +226,20 @@ namespace Phone
             return e;
         }
 
-        static void Tap(FrameworkElement target)
+        // a gesture goes to the listeners from the element up to the page, until one handles it
+        static void Gesture(FrameworkElement target, Microsoft.Phone.Controls.GestureEventArgs e, Action<GestureListener, DependencyObject> raise)
         {
-            var e = new Microsoft.Phone.Controls.GestureEventArgs { OriginalSource = target };
             for (DependencyObject d = target; d != null && !e.Handled; d = d is FrameworkElement ? ((FrameworkElement)d).Parent : null)
             {
                 var listener = GestureService.Find(d);
-                if (listener != null) listener.RaiseTap(d, e);
+                if (listener != null) raise(listener, d);
             }
+        }
+
+        static void Tap(FrameworkElement target)
+        {
+            var e = new Microsoft.Phone.Controls.GestureEventArgs { OriginalSource = target };
+            Gesture(target, e, (listener, d) => listener.RaiseTap(d, e));
             for (var d = target; d != null; d = d.Parent as FrameworkElement)
             {
                 if (d is Button) { ((Button)d).RaiseClick(); return; }

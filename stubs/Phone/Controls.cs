@@ -24,14 +24,14 @@ namespace System.Windows.Controls
     {
         object content;
         public object Content { get { return content; } set { Detach(content); content = value; Attach(this, value); } }
-        internal override IEnumerable<FrameworkElement> Kids { get { return Content is FrameworkElement ? new[] { (FrameworkElement)Content } : new FrameworkElement[0]; } }
+        internal override IEnumerable<FrameworkElement> Kids { get { return Only(Content); } }
     }
 
     public class UserControl : Control
     {
         UIElement content;
         public UIElement Content { get { return content; } set { Detach(content); content = value; Attach(this, value); } }
-        internal override IEnumerable<FrameworkElement> Kids { get { return Content is FrameworkElement ? new[] { (FrameworkElement)Content } : new FrameworkElement[0]; } }
+        internal override IEnumerable<FrameworkElement> Kids { get { return Only(Content); } }
     }
 
     public class Button : ContentControl
@@ -76,7 +76,7 @@ namespace System.Windows.Controls
     {
         UIElement child;
         public UIElement Child { get { return child; } set { Detach(child); child = value; Attach(this, value); } }
-        internal override IEnumerable<FrameworkElement> Kids { get { return Child is FrameworkElement ? new[] { (FrameworkElement)Child } : new FrameworkElement[0]; } }
+        internal override IEnumerable<FrameworkElement> Kids { get { return Only(Child); } }
     }
 
     public class ScrollViewer : ContentControl { }

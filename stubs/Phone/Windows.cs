@@ -140,6 +140,9 @@ namespace System.Windows
 
         internal virtual IEnumerable<FrameworkElement> Kids { get { yield break; } }
 
+        // the child as the only kid, if it is an element
+        internal static IEnumerable<FrameworkElement> Only(object child) { return child is FrameworkElement ? new[] { (FrameworkElement)child } : new FrameworkElement[0]; }
+
         internal static void Attach(FrameworkElement parent, object child)
         {
             FrameworkElement e = child as FrameworkElement;
