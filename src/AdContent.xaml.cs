@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 
@@ -72,7 +73,9 @@ namespace Images
 
         void gl_ad_Tap(object sender, GestureEventArgs e)
         {
-            if (e.OriginalSource == closeButton) return; // the close button is not the ad
+            // the close button, or what its template holds, is not the ad
+            for (DependencyObject d = e.OriginalSource as DependencyObject; d != null; d = VisualTreeHelper.GetParent(d))
+                if (d == closeButton) return;
 
             RaiseAdActioned(AdAction.Tapped);
         }

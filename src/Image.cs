@@ -78,7 +78,7 @@ namespace Images
                 }
                 else
                 {
-                    DataManager.FavoriteImagesSet.Images.Remove(this);
+                    DataManager.FavoriteImagesSet.Images.RemoveAll(i => i.Url == m_url);
                 }
                 RaisePropertyChanged("IsFavorite");
             }
@@ -243,7 +243,7 @@ namespace Images
 
             string extension = GetExtension(image.m_url);
 
-            if (extension.Length < 6)
+            if (extension.Length < 6 && !extension.Contains("/"))
             {
                 Guid id = Guid.NewGuid();
                 return id.ToString() + "_" + image.IndexInSet.ToString() + extension;
@@ -257,7 +257,7 @@ namespace Images
         public static string GetExtension(string path)
         {
             int periodIndex = path.LastIndexOf('.');
-            string extension = path.Substring(periodIndex);
+            string extension = periodIndex < 0 ? "" : path.Substring(periodIndex);
 
             return extension.ToLower();
         }
@@ -266,18 +266,21 @@ namespace Images
         {
             Image image = null;
             
-            if (m_NbProcessingImages >= 10)
+            lock (m_dummyLockObject)
             {
-                return;
-            }
+                if (m_NbProcessingImages >= 10)
+                {
+                    return;
+                }
 
-            image = DequeueImage();
-            if (image == null)
-            {
-                return;
-            }
+                image = DequeueImage();
+                if (image == null)
+                {
+                    return;
+                }
             
-            m_NbProcessingImages++;
+                m_NbProcessingImages++;
+            }
 
             try
             {
@@ -296,7 +299,7 @@ namespace Images
                 req.StartRequest(image.m_url,
                     delegate(bool success, MemoryStream result)
                     {
-                        if (success && (result == null || result.Length == image.Size))
+                        if (success && result != null && result.Length == image.Size)
                         {
                             //add image to page
                             Deployment.Current.Dispatcher.BeginInvoke(delegate()
@@ -305,24 +308,25 @@ namespace Images
                                     {
                                         using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
                                         {
-                                            IsolatedStorageFileStream outFile = isoStore.CreateFile(cachedPictureUrl);
-
-                                            Int32 Length = 1024;
-                                            Byte[] buffer = new Byte[Length];
-                                            Int32 bytesRead = 0;
-
-                                            do
+                                            using (IsolatedStorageFileStream outFile = isoStore.CreateFile(cachedPictureUrl))
                                             {
-                                                bytesRead = result.Read(buffer, 0, Length);
-                                                if (bytesRead > 0)
+                                                Int32 Length = 1024;
+                                                Byte[] buffer = new Byte[Length];
+                                                Int32 bytesRead = 0;
+
+                                                do
                                                 {
-                                                    outFile.Write(buffer, 0, bytesRead);
-                                                }
+                                                    bytesRead = result.Read(buffer, 0, Length);
+                                                    if (bytesRead > 0)
+                                                    {
+                                                        outFile.Write(buffer, 0, bytesRead);
+                                                    }
 
-                                            } while (bytesRead > 0);
+                                                } while (bytesRead > 0);
 
-                                            outFile.Flush();
-                                            outFile.Close();
+                                                outFile.Flush();
+                                                outFile.Close();
+                                            }
                                         }
                                         DataManager.CacheSize += image.Size;
                                         image.CachedPath = cachedPictureUrl;

@@ -447,7 +447,7 @@ namespace Images
         void m_slideShowTimer_Completed(object sender, EventArgs e)
         {
             NextImage();
-            StartSlideShowTimer();
+            ResetSlideShowTimer();
         }
 
         void StopSlideShowTimer()

@@ -185,8 +185,8 @@ namespace Images.Tests
         [Fact]
         public void SlideShow_ANewPictureEachPeriodWithAnAd()
         {
-            var app = Start(BingServer.Serving(25));
-            app.ShowsSoon("index: \"1/25\"");
+            var app = Start(BingServer.Serving(5));
+            app.ShowsSoon("index: \"1/5\"");
             app.Run("button 3");
             app.Run("select SlideShowPeriodPicker 0");
             app.Run("back");
@@ -195,8 +195,8 @@ namespace Images.Tests
             var screen = app.Show();
             Assert.Contains("button 2: Start Slide Show (Assets/Images/icon_pause.png)", screen);
             Assert.Contains("AdControl adControl: ad", screen);
-            Assert.Contains("index: \"2/25\"", screen);
-            app.ShowsSoon("index: \"4/25\"", 5);
+            Assert.Contains("index: \"2/5\"", screen);
+            app.ShowsSoon("index: \"4/5\"", 5);
 
             app.Run("button 2");
             screen = app.Show();
@@ -204,6 +204,13 @@ namespace Images.Tests
             var index = Shown(screen, "index");
             app.Run("wait 2");
             Assert.Equal(index, Shown(app.Show(), "index"));
+
+            // played to the end, it stops there: a picture shown after that stays
+            app.Run("button 2");
+            app.ShowsSoon("Start Slide Show (Assets/Images/icon_play.png)", 5);
+            app.Run("button 0");
+            app.Run("wait 2.5");
+            Assert.Equal("4/5", Shown(app.Show(), "index"));
         }
 
         [Fact]
@@ -211,6 +218,9 @@ namespace Images.Tests
         {
             var app = Start(BingServer.Serving(3));
             app.ShowsSoon("index: \"1/3\"");
+            app.Run("button 3");
+            app.Run("select SlideShowPeriodPicker 0");
+            app.Run("back");
             var first = Shown(app.Show(), "sourcePageUrl");
             app.Run("tap favoriteStar");
             Assert.Contains("star_full.png", Star(app.Show(), "favoriteStar"));
@@ -223,6 +233,15 @@ namespace Images.Tests
             app.Run("flick left");
             Assert.Equal(second, Shown(app.Show(), "sourcePageUrl"));
             app.Run("button 0");
+            Assert.Equal(first, Shown(app.Show(), "sourcePageUrl"));
+
+            // the slide show started on the last one begins again at the first, and stops after the last
+            app.Run("flick left");
+            app.Run("button 2");
+            Assert.Equal(first, Shown(app.Show(), "sourcePageUrl"));
+            app.ShowsSoon("slide show (Assets/Images/icon_play.png)", 5);
+            app.Run("button 0");
+            app.Run("wait 2.5");
             Assert.Equal(first, Shown(app.Show(), "sourcePageUrl"));
 
             // unmarked on the main page: none left
@@ -316,6 +335,11 @@ namespace Images.Tests
             Assert.Equal("Paintings", Shown(screen, "keywordTextBlock"));
             Assert.Contains("star_full.png", Star(screen, "favoriteStar"));
             Assert.Single(m_bing.Requests, r => r.Contains("xml.aspx") && r.Contains("Offset=0"));
+
+            // the favourite read back is unmarked on the main page
+            m_app.Run("tap favoriteStar");
+            m_app.Run("tap favoriteListStar");
+            Assert.Contains("No favorite", m_app.Show());
         }
 
         [Fact]

@@ -216,7 +216,7 @@ namespace Images.Tests
                 Assert.Equal(3, pages.Count);
             }
 
-            // a failed request ends the search
+            // a failed request is asked again next time
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
             var failing = new BingImagesWrapper("paintings");
             SearchResults last = null;
@@ -224,7 +224,7 @@ namespace Images.Tests
             failing.GetImages(true);
             WaitFor(() => last != null);
             Assert.Empty(last.Images);
-            Assert.True(failing.NoMoreResults);
+            Assert.False(failing.NoMoreResults);
         }
 
         [Fact]

@@ -83,7 +83,8 @@ namespace Images
                     SearchResults results = success ? ParseResults(result) : null;
                     if (results == null || results.Images.Count == 0)
                     {
-                        NoMoreResults = true;
+                        // a failed page is asked again next time
+                        NoMoreResults = results != null;
                         results = new SearchResults() { Total = Total };
                     }
                     else

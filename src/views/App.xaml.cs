@@ -52,12 +52,14 @@ namespace Images
 
         private void SaveDataToIsolatedStorage(string isoFileName, string value)
         {
-            IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication();
-            IsolatedStorageFileStream isoStream = isoStore.OpenFile(isoFileName, System.IO.FileMode.Create);
-            System.IO.StreamWriter writer = new System.IO.StreamWriter(isoStream);
-            writer.Write(value);
-            writer.Close();
-            isoStream.Close();
+            using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
+            using (IsolatedStorageFileStream isoStream = isoStore.OpenFile(isoFileName, System.IO.FileMode.Create))
+            {
+                System.IO.StreamWriter writer = new System.IO.StreamWriter(isoStream);
+                writer.Write(value);
+                writer.Close();
+                isoStream.Close();
+            }
         }
         #region Phone application initialization
 

@@ -313,6 +313,15 @@ namespace System.Windows.Media
     {
         internal string Description;
     }
+
+    public static class VisualTreeHelper
+    {
+        public static DependencyObject GetParent(DependencyObject reference)
+        {
+            var e = reference as FrameworkElement;
+            return e == null ? null : e.Parent;
+        }
+    }
 }
 
 namespace System.Windows.Media.Imaging

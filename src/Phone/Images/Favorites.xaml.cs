@@ -228,8 +228,7 @@ namespace Images
                 DataManager.CurrentFavoriteImageIndex = 0;
                 DisplayImage(DataManager.CurrentFavoriteImage);
             }
-
-            if (DataManager.FavoritesSlideShowActivated) NextImage();
+            else if (DataManager.FavoritesSlideShowActivated) NextImage();
 
             OperateSlideShow(DataManager.FavoritesSlideShowActivated); 
 
@@ -292,7 +291,7 @@ namespace Images
         void m_slideShowTimer_Completed(object sender, EventArgs e)
         {
             NextImage(); 
-            StartSlideShowTimer(); 
+            ResetSlideShowTimer(); 
         }
 
         void StopSlideShowTimer()

@@ -159,6 +159,8 @@ namespace Images
 
         public void Dispose()
         {
+            if (m_image != null)
+                m_image.PropertyChanged -= new PropertyChangedEventHandler(value_PropertyChanged);
             LayoutRoot.Children.Clear();
             if (image != null)
             {
