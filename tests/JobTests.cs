@@ -34,6 +34,14 @@ namespace Images.Tests
             return match.Success ? match.Groups[1].Value : null;
         }
 
+        // sets the slide show's period to its shortest, 1 s, on the settings page
+        static void SlideShowEverySecond(PhoneApp app)
+        {
+            app.Run("button 3");
+            app.Run("select SlideShowPeriodPicker 0");
+            app.Run("back");
+        }
+
         int ImageDownloads
         {
             get { return m_bing.Requests.Count(r => r.Contains("/images/")); }
@@ -187,9 +195,7 @@ namespace Images.Tests
         {
             var app = Start(BingServer.Serving(5));
             app.ShowsSoon("index: \"1/5\"");
-            app.Run("button 3");
-            app.Run("select SlideShowPeriodPicker 0");
-            app.Run("back");
+            SlideShowEverySecond(app);
 
             app.Run("button 2");
             var screen = app.Show();
@@ -218,9 +224,7 @@ namespace Images.Tests
         {
             var app = Start(BingServer.Serving(3));
             app.ShowsSoon("index: \"1/3\"");
-            app.Run("button 3");
-            app.Run("select SlideShowPeriodPicker 0");
-            app.Run("back");
+            SlideShowEverySecond(app);
             var first = Shown(app.Show(), "sourcePageUrl");
             app.Run("tap favoriteStar");
             Assert.Contains("star_full.png", Star(app.Show(), "favoriteStar"));
@@ -369,9 +373,7 @@ namespace Images.Tests
             app.Run("wait 2");
             Assert.DoesNotContain("adControl", app.Show());
 
-            app.Run("button 3");
-            app.Run("select SlideShowPeriodPicker 0");
-            app.Run("back");
+            SlideShowEverySecond(app);
             app.Run("button 2");
             app.Run("tap adControl");
             var index = Shown(app.Show(), "index");
