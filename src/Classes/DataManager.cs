@@ -464,11 +464,11 @@ namespace Images
             {
                 if (results != null)
                 {
+                    Total = results.Total;
                     foreach (var image in results.Images)
                     {
                         Image.EnqueueImage(image, m_data);
                     }
-                    Total = results.Total;
                     if (results.Images.Count == 0 
                         && m_isWaitingForNextImage 
                         && !Image.AreImagesInProgress
