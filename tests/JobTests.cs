@@ -167,6 +167,7 @@ namespace Images.Tests
             var app = Start(BingServer.Serving(2, 300000, "monet_01.jpg", "adult/monet_02.jpg"));
             app.ShowsSoon("index: \"1/2\"");
             app.Run("tap favoriteStar");
+            app.Run("wait 1"); // the second picture is in the cache too
             app.Run("button 3");
             Assert.Equal("Current Cache Size : 0.57 MB", Shown(app.Show(), "currentCacheSize"));
 
@@ -183,6 +184,7 @@ namespace Images.Tests
             Assert.EndsWith("Query=Monet&Image.Count=20&Image.Offset=0&Adult=Off", m_bing.Requests.Last(r => r.Contains("xml.aspx")));
 
             // clear cache: the favorite picture stays
+            app.Run("wait 1");
             app.Run("button 3");
             Assert.Equal("Current Cache Size : 1.14 MB", Shown(app.Show(), "currentCacheSize"));
             app.Run("tap Clear cache");
