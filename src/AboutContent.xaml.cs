@@ -14,7 +14,7 @@ namespace Images
             appName.Text = AppConfig.appName;
             appVersion.Text = AppConfig.appVersion;
             company.Text = AppResources.By + AppConfig.companyName;
-            supportEmail.Text = AppResources.EmailSupport + ": " + AppConfig.appSuppotEmail;
+            supportEmail.Text = AppResources.EmailSupport + ": " + AppConfig.appSupportEmail;
             privacyPolicyTitle.Text = AppResources.PrivacyPolicyTitle;
             privacyPolicyDetail.Text = AppResources.PrivacyPolicyDetail;
 

@@ -1221,7 +1221,7 @@ namespace Images
         public static string companyName = "garlaDex.com";
         public static string companyDomain = "garladex.com";
         public static string companyURL = "http://" + companyDomain;
-        public static string appSuppotEmail = "support@" + companyDomain;
+        public static string appSupportEmail = "support@" + companyDomain;
         public static string appName = "";
         public static string appURL = companyURL + "";
         public static string appVersion = "v1.0";
