@@ -245,8 +245,7 @@ namespace Images
 
             if (extension.Length < 6 && !extension.Contains("/"))
             {
-                Guid id = Guid.NewGuid();
-                return id.ToString() + "_" + image.IndexInSet.ToString() + extension;
+                return Guid.NewGuid().ToString() + "_" + image.IndexInSet.ToString() + extension;
             }
             else
             {

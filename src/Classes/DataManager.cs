@@ -606,14 +606,12 @@ namespace Images
 
         public static bool SaveCurrentToMyPhone()
         {
-            Image image = CurrentImage;
-            return SaveImageToMyPhone(image);
+            return SaveImageToMyPhone(CurrentImage);
         }
 
         public static bool SaveCurrentFavoriteToMyPhone()
         {
-            Image image = CurrentFavoriteImage;
-            return SaveImageToMyPhone(image);
+            return SaveImageToMyPhone(CurrentFavoriteImage);
         }
 
         private static bool SaveImageToMyPhone(Image image)
